@@ -1,0 +1,29 @@
+namespace telviVia.VM
+{
+    /// <summary>
+    /// What the application object is asked about.
+    /// </summary>
+    public enum AppInfo
+    {
+        WINDOW_HANDLE
+    }
+
+    /// <summary>
+    /// Implemented by the application object; WINDOW_HANDLE gives the boxed IntPtr of the window
+    /// that receives DTune's messages.
+    /// </summary>
+    public interface IPelbenexApp
+    {
+        object QueryAppInfo(AppInfo what);
+    }
+
+    /// <summary>
+    /// The window messages the service and DTune post to that window; the values are this
+    /// program's choice, beside the 4030 DTuneService asks pivot events to come with.
+    /// </summary>
+    public enum DTUNE_MSG : uint
+    {
+        DTWM_UAC_NOTIFICATION = 4029,
+        DTWM_PIVOT_NOTIFICATION = 4030
+    }
+}
