@@ -215,11 +215,11 @@ namespace melbeRel
                     case DTuneSrvcType.Run_As_Admin:
                         if (data.GetType() == typeof(RUN_APP_INFO_EX_REQ))
                         {
-                            RUN_APP_INFO_EX_REQ req = (RUN_APP_INFO_EX_REQ)data;
-                            req.cbSize = Marshal.SizeOf(req);
-                            req.SrvcType = DTSRVC_RUN_AS_PRIVILEDGED_USER;
-                            req.result = 0;
-                            buff = CopyFromStructure(req);
+                            RUN_APP_INFO_EX_REQ appReq = (RUN_APP_INFO_EX_REQ)data;
+                            appReq.cbSize = Marshal.SizeOf(appReq);
+                            appReq.SrvcType = DTSRVC_RUN_AS_PRIVILEDGED_USER;
+                            appReq.result = 0;
+                            buff = CopyFromStructure(appReq);
                         }
                         break;
 

@@ -63,7 +63,7 @@ namespace melbeRel
         {
             string cmdname = "ShowMainUI";
             object oParam = null;
-            return m_iConfigMgr.Call(PluginNames.pelbenexUIEngine.ToString(), cmdname, ref oParam);
+            return m_iConfigMgr.Call(PluginNames.UIManager.ToString(), cmdname, ref oParam);
         }
 
         protected virtual void notifyIcon_Click(object Sender, EventArgs e)

@@ -92,6 +92,37 @@ namespace melbeRel
         public int[] levels;
     };
 
+    /// <summary>
+    /// A request that carries one DWORD, in value.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct MARSHAL_DWORD
+    {
+        [MarshalAs(UnmanagedType.U4)] // 4 bytes
+        public int cbSize;
+        [MarshalAs(UnmanagedType.U4)] // 4 bytes
+        public uint SrvcType;
+        [MarshalAs(UnmanagedType.U4)] // 4 bytes
+        public uint result;
+        [MarshalAs(UnmanagedType.U4)] // 4 bytes
+        public uint value;
+    }
+
+    /// <summary>
+    /// A Run_As_Admin request: the program to run, in appInfoEx.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct RUN_APP_INFO_EX_REQ
+    {
+        [MarshalAs(UnmanagedType.U4)] // 4 bytes
+        public int cbSize;
+        [MarshalAs(UnmanagedType.U4)] // 4 bytes
+        public uint SrvcType;
+        [MarshalAs(UnmanagedType.U4)] // 4 bytes
+        public uint result;
+        public RUN_APP_INFO_EX appInfoEx;
+    }
+
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct HP_ORIENTATION
     {

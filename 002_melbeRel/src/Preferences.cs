@@ -39,7 +39,7 @@ namespace melbeRel
         {
             //AlwaysOnTop
             IDataService AlwaysOnTop = new pelbenexBoolBase(false);
-            AlwaysOnTop.Action = base.ConfigManager.GetCommand(PluginNames.OPP_PLUGIN.ToString(), "AlwaysOnTop");
+            AlwaysOnTop.Action = base.ConfigManager.GetCommand(PluginNames.UIManager.ToString(), "AlwaysOnTop");
             // The local handler is attached only when the OPP plug-in provides no AlwaysOnTop
             // command. Otherwise, changes go through the Action that was obtained.
             if (AlwaysOnTop.Action == null)
@@ -108,7 +108,7 @@ namespace melbeRel
                     // current even if that call fails.
                     base.ConfigManager.SetAppSettings("Transparency", tran.Value);
                 }
-                InvokeCommand(PluginNames.OPP_PLUGIN.ToString(), "SetTransparency", ref sender);
+                InvokeCommand(PluginNames.UIManager.ToString(), "SetTransparency", ref sender);
             }
         }
 
@@ -134,7 +134,7 @@ namespace melbeRel
         {
             if (e.PropertyName.Equals("Value"))
             {
-                InvokeCommand(PluginNames.OPP_PLUGIN.ToString(), "AlwaysOnTop", ref sender);
+                InvokeCommand(PluginNames.UIManager.ToString(), "AlwaysOnTop", ref sender);
             }
         }
         
@@ -142,7 +142,7 @@ namespace melbeRel
         {
             if (e.PropertyName.Equals("Value"))
             {
-                InvokeCommand(PluginNames.OPP_PLUGIN.ToString(), "SetLanguage", ref sender);
+                InvokeCommand(PluginNames.UIManager.ToString(), "SetLanguage", ref sender);
             }
         }
         #endregion

@@ -282,7 +282,7 @@ namespace melbeRel
             {
                 try
                 {
-                    m_iDisp=ConfigManager.GetPlugin(DTuneInterface.PluginNames.Displays.ToString()) as DTuneInterface.Plugin.IDisplayManager;
+                    m_iDisp=ConfigManager.GetPlugin(DTuneInterface.PluginNames.StudioPlugin.ToString()) as DTuneInterface.Plugin.IDisplayManager;
                     
                 }
                 catch (Exception e)
@@ -365,11 +365,11 @@ namespace melbeRel
                 }
                 // Stored settings from UIEngine set the initial state, while the "AlwaysOnTop" and
                 // "SetTransparency" commands change only the live window.
-                host.window.Topmost = (bool)ConfigManager.GetDataValue(PluginNames.UIEngine.ToString(), "AlwaysOnTop", false);
+                host.window.Topmost = (bool)ConfigManager.GetDataValue(PluginNames.KIOSK_PLUGIN.ToString(), "AlwaysOnTop", false);
 
                 // A default of 0 maps to opaque; the unbox to double fails if the stored value is
                 // any other boxed type.
-                double transparency = (double)ConfigManager.GetDataValue(PluginNames.UIEngine.ToString(), "Transparency", 0);
+                double transparency = (double)ConfigManager.GetDataValue(PluginNames.KIOSK_PLUGIN.ToString(), "Transparency", 0);
                 SetTransparency(host, transparency);
 
                 // These handlers are attached each time the window is rebuilt; closing the window
@@ -542,7 +542,7 @@ namespace melbeRel
                     else
                     {
                         host.window.Owner = null;
-                        host.window.Topmost = (bool)ConfigManager.GetDataValue(PluginNames.UIEngine.ToString(), "AlwaysOnTop", false);
+                        host.window.Topmost = (bool)ConfigManager.GetDataValue(PluginNames.KIOSK_PLUGIN.ToString(), "AlwaysOnTop", false);
                         ClosePatterns();
                     }
 
