@@ -159,7 +159,7 @@ namespace product
         {
             get
             {
-                IDisplayManager iDmgr = ConfigManager.GetPlugin(PluginNames.DisplayManager.ToString()) as IDisplayManager;
+                IDisplayManager iDmgr = ConfigManager.GetPlugin(PluginNames.StudioPlugin.ToString()) as IDisplayManager;
                 if (iDmgr != null)
                 {
                     // Falls back to display ID 0 when the display manager plugin is missing.
@@ -176,10 +176,10 @@ namespace product
         {
             get
             {
-                IDdc iDDC = ConfigManager.GetPlugin(PluginNames.Ddc.ToString()) as IDdc;
-                if (iDDC != null && iDDC.Status == PluginStatus.Started)
+                IDdc iDDC = ConfigManager.GetPlugin(PluginNames.DDCPlugin.ToString()) as IDdc;
+                if (iDDC != null && iDDC.Status == PluginStatus.Ready)
                 {
-                    IDataService dt = ConfigManager.GetData(PluginNames.Ddc.ToString(), "VCP201");
+                    IDataService dt = ConfigManager.GetData(PluginNames.DDCPlugin.ToString(), "VCP201");
                     if (dt != null && dt.IsValid)
                     {
                         int min = 0;

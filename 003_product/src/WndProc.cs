@@ -119,10 +119,10 @@ namespace product
                     else if (args.Msg == DTuneNotification.SelectAudio)
                     {
                         //SelectAudio only for VespoliAudioPassThrough
-                        IPlugin iVespoli = _config.GetPlugin(PluginNames.Ddc.ToString());
+                        IPlugin iVespoli = _config.GetPlugin(PluginNames.DDCPlugin.ToString());
                         // Audio pass-through needs the DDC plugin running; otherwise the request
                         // is dropped without logging.
-                        if (iVespoli != null && iVespoli.Status == PluginStatus.Started)
+                        if (iVespoli != null && iVespoli.Status == PluginStatus.Ready)
                         {
                             osdMgr.VespoliAudioPassThrough((int)wparam);
                         }
@@ -159,7 +159,7 @@ namespace product
 
         void SetMode(DisplayMode mode)
         {
-            IPelbenexData iMode = _config.GetData("DisplayModeManager", "mode");
+            IPelbenexData iMode = _config.GetData(PluginNames.DisplayManager.ToString(), "mode");
             if (iMode != null)
             {
                 iMode.Value = mode;

@@ -14,7 +14,6 @@ namespace DTuneInterface
         NotificationPlugin,
         OSDManager,
         PivotPlugin,
-        Scalar,
         StudioPlugin,
         Themes,
         UIManager,

@@ -34,7 +34,7 @@ namespace product.scalar
         {
             if (_ddcplugin.Status == PluginStatus.Ready)
             {
-                _ddcBrightness = _Config.GetData(PluginNames.Ddc.ToString(), "VCP16");
+                _ddcBrightness = _Config.GetData(PluginNames.DDCPlugin.ToString(), "VCP16");
             }
         }
 
@@ -61,11 +61,11 @@ namespace product.scalar
             _DispID = DispID;
 
             // A missing DDC plugin throws. A present but not-ready plugin is only logged.
-            _ddcplugin = Config.GetPlugin(PluginNames.Ddc.ToString()) as IDdc;
+            _ddcplugin = Config.GetPlugin(PluginNames.DDCPlugin.ToString()) as IDdc;
             
             if (_ddcplugin == null)
             {
-                throw new PluginNotFoundException(PluginNames.Ddc.ToString(), "Scalar");
+                throw new PluginNotFoundException(PluginNames.DDCPlugin.ToString(), "Scalar");
             }
 
             if (_ddcplugin.Status != PluginStatus.Ready)
@@ -268,7 +268,7 @@ namespace product.scalar
         {
             if (_DataSrvcVolume == null)
             {
-                _DataSrvcVolume = _Config.GetData(PluginNames.Scalar.ToString(), "volume");
+                _DataSrvcVolume = _Config.GetData(PluginNames.DisplayManager.ToString(), "volume");
                 if (_DataSrvcVolume != null)
                 {
                     ((INotifyPropertyChanged)_DataSrvcVolume).PropertyChanged += new PropertyChangedEventHandler(MasterVolume_PropertyChanged);
@@ -308,7 +308,7 @@ namespace product.scalar
             if (_DataSrvcVolume == null)
             {
                 GetVCPCurValues(ScalarConsts.kVCPx62_SpeakerVolume, ref ddc_cap_max, ref ddc_cap_min, ref ddc_cur_val);
-                pelbenexLog.Add("Scalar: Failed to obtain Volume data from {0} plugin. Defaulted to DDC values if supported", PluginNames.Scalar);
+                pelbenexLog.Add("Scalar: Failed to obtain Volume data from {0} plugin. Defaulted to DDC values if supported", PluginNames.DisplayManager);
                 return ddc_cur_val;
             }
 

@@ -231,7 +231,7 @@ namespace product.scalar
                 PowerButton.restore();
                 if (RALRALOR_SYSINFO.IsBlasterSystem(_dispInfo, _config))
                 {
-                    IPelbenexCommand syncRalralorSettingsCmd = _config.GetCommand(PluginNames.Scalar.ToString(),"SyncRALRALORSettings");
+                    IPelbenexCommand syncRalralorSettingsCmd = _config.GetCommand(PluginNames.DisplayManager.ToString(),"SyncRALRALORSettings");
                     if (syncRalralorSettingsCmd != null)
                     {
                         syncRalralorSettingsCmd.ExecuteAsync(null, null);
