@@ -18,12 +18,17 @@ namespace telviVia.VM
     }
 
     /// <summary>
-    /// The window messages the service and DTune post to that window; the values are this
-    /// program's choice, beside the 4030 DTuneService asks pivot events to come with.
+    /// The window messages the service, its helper and DTune post to that window; the values are
+    /// this program's choice, beside the 4030 DTuneService asks pivot events to come with.
     /// </summary>
     public enum DTUNE_MSG : uint
     {
         DTWM_UAC_NOTIFICATION = 4029,
-        DTWM_PIVOT_NOTIFICATION = 4030
+        DTWM_PIVOT_NOTIFICATION = 4030,
+        DTWM_SCANCODE = 4031,
+        DTWM_SCALAR_MODE_BUTTON = 4032,
+        DTWM_SCALAR_MODE_CHANGED = 4033,
+        DTWM_SELECT_AUDIO = 4034,
+        DTWM_CLEAR_SHORTCUT = 4035
     }
 }
