@@ -6,6 +6,6 @@ cd "$(dirname "$0")"
 dotnet build tests/tests.csproj -nologo -v q
 RUNNER="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 export HOME="$(mktemp -d)"
-export MONO_REGISTRY_PATH="$HOME/registry"
+export MONO_REGISTRY_PATH="$HOME/registry" MONO_IOMAP=all
 export LD_LIBRARY_PATH="$PWD/build/tests${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 exec xvfb-run -a mono --config "$PWD/stubs/mono.config" "$RUNNER" build/tests/tests.dll -noshadow "$@"

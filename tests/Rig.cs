@@ -15,7 +15,7 @@ namespace Tests
     public class Rig : IPelbenexApp
     {
         public readonly IntPtr Window = new IntPtr(0x1234);
-        public readonly ConfigManager_RALRALOR Config;
+        public ConfigManager_RALRALOR Config;
 
         public Rig(string caps, params string[] vcps)
         {
