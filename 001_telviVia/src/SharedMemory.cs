@@ -35,7 +35,8 @@ namespace telviVia
 
     /// <summary>
     /// Writes values one after another into the shared block of FileMapping, from its start:
-    /// numbers little-endian, strings one byte a character with a terminating zero.
+    /// numbers little-endian, strings one byte a character (Latin-1, "?" for the others) with a
+    /// terminating zero.
     /// </summary>
     public unsafe class SharedMemoryWriter : IDisposable
     {
@@ -80,7 +81,7 @@ namespace telviVia
         public void AddString(string text)
         {
             byte[] bytes = new byte[text.Length + 1];
-            System.Text.Encoding.Default.GetBytes(text, 0, text.Length, bytes, 0);
+            System.Text.Encoding.GetEncoding(28591).GetBytes(text, 0, text.Length, bytes, 0);
             AddBytes(bytes);
         }
 
