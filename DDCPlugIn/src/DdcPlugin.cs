@@ -13,7 +13,7 @@ namespace DDCPlugIn
     /// <summary>
     /// The monitors' DDC/CI through Windows' monitor configuration API (dxva2): for each display,
     /// the physical monitor of its HMONITOR and the VCP codes its capabilities string lists. The
-    /// control display's codes are data items "VCP&lt;decimal code&gt;".
+    /// control display's codes are data items "VCP&lt;decimal code, two digits at least&gt;".
     /// </summary>
     public class DdcPlugin : PlugInBase, IDdc
     {
@@ -115,7 +115,7 @@ namespace DDCPlugIn
                 {
                     foreach (int code in control.Codes.Keys)
                     {
-                        m_Datas.Add("VCP" + code, new VCPWraper(this, code));
+                        m_Datas.Add("VCP" + code.ToString("D2"), new VCPWraper(this, code));
                     }
                 }
             }

@@ -191,7 +191,7 @@ namespace DTuneInterface
                 {
                     object converted = value;
                     if (value != null && !property.PropertyType.IsInstanceOfType(value))
-                        converted = TypeDescriptor.GetConverter(property.PropertyType).ConvertFrom(null, System.Globalization.CultureInfo.InvariantCulture, value.ToString());
+                        converted = TypeDescriptor.GetConverter(property.PropertyType).ConvertFromInvariantString(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
                     m_Settings[key] = converted;
                     m_Settings.Save();
                     return true;
