@@ -363,7 +363,7 @@ namespace melbeRel
                 {
                     pelbenexLog.Add(e);
                 }
-                // Stored settings from UIEngine set the initial state, while the "AlwaysOnTop" and
+                // Stored preferences (KIOSK_PLUGIN) set the initial state, while the "AlwaysOnTop" and
                 // "SetTransparency" commands change only the live window.
                 host.window.Topmost = (bool)ConfigManager.GetDataValue(PluginNames.KIOSK_PLUGIN.ToString(), "AlwaysOnTop", false);
 
