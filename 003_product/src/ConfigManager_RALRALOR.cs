@@ -93,8 +93,9 @@ namespace product
             {
                 VersionInfo info = new VersionInfo(SConsts.UpdateBaseUrl);
                 info.IncludeParam("APPNAME", GetRegString(DataScope.HL, RegValues.AppNameTag));
-                info.IncludeParam("VERLONG", GetRegString(DataScope.HL, RegValues.VersionTag));
-                info.IncludeParam("VER", GetRegString(DataScope.HL, RegValues.VersionTag));
+                string version = GetRegString(DataScope.HL, RegValues.VersionTag);
+                info.IncludeParam("VERLONG", version);
+                info.IncludeParam("VER", version);
                 info.IncludeParam("BUILD", GetRegString(DataScope.HL, RegValues.BuildInfoTag));
                 info.IncludeParam("SDKBUILD", Reg.GetValue<object>(Reg.GetKeyName(Reg.REG_KEY.LOCAL_MACHINE, SConsts.RegKeyBaseSDK), RegValues.SDKBuildTag, string.Empty).ToString());
                 info.IncludeParam("ILANG", GetRegString(DataScope.HL, RegValues.InstallerLangTag));

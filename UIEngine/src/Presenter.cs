@@ -128,11 +128,7 @@ namespace UIEngine
                 if (m_Host == null)
                     return;
 
-                object content = m_Host.Content;
-                Page page = ViewModelBuilder.FindRootPage(ref content);
-                string name = (page != null) ? pelbenexShell.GetViewName(page) : null;
-                if (string.IsNullOrEmpty(name))
-                    name = m_ViewName;
+                string name = m_ViewName;
                 if (string.IsNullOrEmpty(name))
                 {
                     pelbenexLog.Add("Cannot reload the page: its view name is unknown");

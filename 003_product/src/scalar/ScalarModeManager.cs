@@ -13,24 +13,23 @@ namespace product.scalar
         private const int InputSourceGame = 0x11;
 
         private readonly ScalarController _owner;
-        private readonly int _dispId;
-        private readonly bool _isNisene;
         private ScalarMode _mode = ScalarMode.Unknown;
         private ScalarMode? _pendingMode;
 
         public event ScalarModeChangedEventHandler ModeChanged;
 
+        /// <summary>
+        /// The scaler is reached through the owner, which is made for that display and platform.
+        /// </summary>
         public ScalarModeManager(ScalarController owner, int dispId, bool isNisene)
         {
             _owner = owner;
-            _dispId = dispId;
-            _isNisene = isNisene;
         }
 
         public ScalarMode Mode
         {
             get { return _mode; }
-            set { WriteMode(value); }
+            set { WriteMode(value, true); }
         }
 
         public bool IsPending
@@ -58,32 +57,25 @@ namespace product.scalar
         /// </summary>
         public void ForceSetPCMode(bool waitForScalar)
         {
-            if (waitForScalar)
-            {
-                WriteMode(ScalarMode.PC);
-            }
-            else
-            {
-                _owner.Scalar.SendVCPCommand(ScalarConsts.kVCPx60_InputSource, InputSourcePC);
-                Confirm(ScalarMode.PC);
-            }
+            WriteMode(ScalarMode.PC, waitForScalar);
         }
 
         /// <summary>
-        /// Reads the input source back for about 2 s, until it shows the mode written.
+        /// When waitForScalar, reads the input source back for about 2 s, until it shows the mode
+        /// written; otherwise the mode is taken at once.
         /// </summary>
-        private void WriteMode(ScalarMode mode)
+        private void WriteMode(ScalarMode mode, bool waitForScalar)
         {
             _pendingMode = mode;
             _owner.Scalar.SendVCPCommand(ScalarConsts.kVCPx60_InputSource, mode == ScalarMode.Game ? InputSourceGame : InputSourcePC);
 
             ScalarMode read = ScalarMode.Unknown;
-            for (int i = 0; i < 10 && !(_owner.Scalar.TryGetMode(ref read) && read == mode); i++)
+            for (int i = 0; waitForScalar && i < 10 && !(_owner.Scalar.TryGetMode(ref read) && read == mode); i++)
             {
                 Thread.Sleep(200);
             }
 
-            if (read == mode)
+            if (!waitForScalar || read == mode)
             {
                 Confirm(mode);
             }
