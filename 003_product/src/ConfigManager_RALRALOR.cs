@@ -27,6 +27,7 @@ namespace product
         private readonly IPelbenexApp m_App;
         private SysTrayIcon m_TrayIcon;
         private SharedMemoryWriter m_ContextMenu;
+        private IDataService m_ContextMenuMode;
 
         public ConfigManager_RALRALOR(IPelbenexApp app)
             : base(Properties.Settings.Default, SConsts.RegKeyBase)
@@ -154,7 +155,8 @@ namespace product
         /// <summary>
         /// Writes the desktop context menu into the shared block, when the EnableMenuContext
         /// preference or the ContextMenu setting asks for it: one item a display mode, which sends
-        /// the view-mode command with that mode, the current mode checked.
+        /// the view-mode command with that mode, the current mode checked. It is written again
+        /// whenever the mode item's Value or Values change.
         /// </summary>
         public void ActivateContextMenu()
         {
@@ -167,6 +169,11 @@ namespace product
                 }
 
                 IDataService mode = GetData(PluginNames.DisplayManager.ToString(), "mode");
+                if (m_ContextMenuMode == null && mode != null)
+                {
+                    m_ContextMenuMode = mode;
+                    mode.PropertyChanged += (sender, e) => ActivateContextMenu();
+                }
                 bool enabled = (bool)GetDataValue(PluginNames.KIOSK_PLUGIN.ToString(), "EnableMenuContext", false)
                     || (bool)GetAppSettings("ContextMenu", false);
                 if (!enabled || mode == null || mode.Values == null)

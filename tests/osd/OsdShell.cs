@@ -61,24 +61,29 @@ namespace Tests
 
             using (SharedMemory mem = new SharedMemory(size, FileMapping.SharedFile))
             {
-                rig.Config.ActivateContextMenu();
-                BinaryReader r = new BinaryReader(new UnmanagedMemoryStream(mem.Address, size));
-                Assert.Equal(0x1234L, IntPtr.Size == 8 ? r.ReadInt64() : r.ReadInt32());
-                Assert.Equal("RALRALOR\0", Encoding.ASCII.GetString(r.ReadBytes(9)));
-                Assert.Equal(modes.Length, r.ReadUInt16());
-                foreach (DisplayMode m in modes)
+                // Written at start after the monitor's DCh list replaced the default one, and again
+                // when the mode changes.
+                foreach (DisplayMode current in new[] { DisplayMode.NORMAL, DisplayMode.GAME })
                 {
-                    string title = m.ToString();
-                    Assert.Equal(32772, r.ReadUInt16());
-                    Assert.Equal((uint)title.Length + 35, r.ReadUInt32());
-                    Assert.Equal(0u, r.ReadUInt32());
-                    Assert.Equal(m.Equals(mode.Value) ? 1u : 0u, r.ReadUInt32());
-                    Assert.Equal((uint)title.Length + 1, r.ReadUInt32());
-                    Assert.Equal(0, r.ReadUInt16());
-                    Assert.Equal(title + "\0", Encoding.ASCII.GetString(r.ReadBytes(title.Length + 1)));
-                    Assert.Equal(44259u, r.ReadUInt32());
-                    Assert.Equal((uint)m, r.ReadUInt32());
-                    Assert.Equal(0u, r.ReadUInt32());
+                    mode.Value = current;
+                    BinaryReader r = new BinaryReader(new UnmanagedMemoryStream(mem.Address, size));
+                    Assert.Equal(0x1234L, IntPtr.Size == 8 ? r.ReadInt64() : r.ReadInt32());
+                    Assert.Equal("RALRALOR\0", Encoding.ASCII.GetString(r.ReadBytes(9)));
+                    Assert.Equal(modes.Length, r.ReadUInt16());
+                    foreach (DisplayMode m in modes)
+                    {
+                        string title = m.ToString();
+                        Assert.Equal(32772, r.ReadUInt16());
+                        Assert.Equal((uint)title.Length + 35, r.ReadUInt32());
+                        Assert.Equal(0u, r.ReadUInt32());
+                        Assert.Equal(m == current ? 1u : 0u, r.ReadUInt32());
+                        Assert.Equal((uint)title.Length + 1, r.ReadUInt32());
+                        Assert.Equal(0, r.ReadUInt16());
+                        Assert.Equal(title + "\0", Encoding.ASCII.GetString(r.ReadBytes(title.Length + 1)));
+                        Assert.Equal(44259u, r.ReadUInt32());
+                        Assert.Equal((uint)m, r.ReadUInt32());
+                        Assert.Equal(0u, r.ReadUInt32());
+                    }
                 }
 
                 for (int i = 0; i < size; i++)
