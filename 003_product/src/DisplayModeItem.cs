@@ -5,6 +5,7 @@ using System.Linq;
 using Microsoft.Win32;
 using DTuneInterface;
 using DTuneInterface.Displays;
+using DTuneInterface.Plugin;
 using product.scalar;
 
 namespace product
@@ -166,13 +167,16 @@ namespace product
     public static class RALRALOR_SYSINFO
     {
         /// <summary>
-        /// The display's scaler is a Blaster one (it lists VCP E3h); false without DDC.
+        /// The display's scaler is a Blaster one, in ScalarInfo's order: it lists VCP E3h but not
+        /// E2h (Vespoli); false without DDC. No Scalar is built, as one stays subscribed to the volume.
         /// </summary>
         public static bool IsBlasterSystem(IDisplayInfo disp, IConfigurationManager cfg)
         {
             try
             {
-                return disp != null && new ScalarInfo(new Scalar(cfg, disp.DispID)).Platform == ScalarPlatform.Blaster;
+                IDdc ddc = cfg.GetPlugin(PluginNames.DDCPlugin.ToString()) as IDdc;
+                return disp != null && ddc != null && !ddc.IsCapSupported(disp.DispID, ScalarConsts.kVCPxE2_VESPOLI)
+                    && ddc.IsCapSupported(disp.DispID, ScalarConsts.kVCPxE3_BLASTER);
             }
             catch (Exception e)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using DTuneInterface;
@@ -124,6 +125,7 @@ namespace Tests
         public void ScalarModeButtonAndSwitchTogglePcAndGame()
         {
             Rig rig = Osd.Start();
+            int scalars = VolumeScalars(rig);
             using (new WndProc(rig.Config))
             {
                 Osd.Note(rig, DTuneNotification.ScalarModeButtonDown, 0);
@@ -138,8 +140,13 @@ namespace Tests
                 Osd.Note(rig, DTuneNotification.ScalarModeChanged, 0xE00017);
                 AssertGame(false);
                 Assert.Equal(0x03, Osd.Vcp(rig, 0x60));
+                Assert.Equal(scalars, VolumeScalars(rig));
             }
         }
+
+        /// <summary>The scalers a volume change is written to.</summary>
+        static int VolumeScalars(Rig r) => ((Delegate)Osd.Field(r.Config.GetData("DisplayManager", "volume"), "PropertyChanged"))
+            ?.GetInvocationList().Count(d => d.Target is product.scalar.Scalar) ?? 0;
 
         [Fact]
         public void SelectAudioOnVespoliWritesE8()
