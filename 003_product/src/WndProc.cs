@@ -187,7 +187,7 @@ namespace product
                 {
                     //For Windows 7 and earlier, if the main ui is open, NI window can be activated, so we can show osd. 
                     //Otherwise, the app is somewhere hidden, and we cannot activate it to show the OSD.
-                    return !iUIManager.IsMainWindowClosed; //If the main ui is open, RALRALOR is on foreground, no need for silent mode
+                    return iUIManager.IsMainWindowClosed; //If the main ui is open, RALRALOR is on foreground, no need for silent mode
                 }
 
                 pelbenexLog.Add("Cannot deternine if OSD must run silently because UI manager is invalid. Default mode is 'silent'"); 
