@@ -600,7 +600,7 @@ namespace telviVia
     {
         get
         {
-            string ClientRegKey = Reg.GetKeyName(Reg.REG_KEY.LOCAL_MACHINE, @"SOFTWARE\Portrait Displays\DTune");
+            string ClientRegKey = Reg.GetKeyName(Reg.REG_KEY.LOCAL_MACHINE, @"SOFTWARE\Sample Vendor\DTune");
             // The default of 1 keeps the check enabled when the setting is absent; 0 or a negative
             // value turns it off.
             int Value = Reg.GetValue( ClientRegKey, "CheckGenericVideoDriver", 1);

@@ -36,7 +36,7 @@ namespace Tests
         public void GenericDriver(string drivers, bool checkOff, bool generic)
         {
             using (var video = Registry.LocalMachine.CreateSubKey(@"System\CurrentControlSet\Control\Video\{TVG}\0000"))
-            using (var dtune = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Portrait Displays\DTune"))
+            using (var dtune = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Sample Vendor\DTune"))
                 try
                 {
                     if (drivers != null) video.SetValue("InstalledDisplayDrivers", drivers.Split(','));
