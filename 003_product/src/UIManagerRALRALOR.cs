@@ -1,4 +1,6 @@
+using System;
 using DTuneInterface;
+using DTuneInterface.VM;
 using melbeRel;
 
 namespace product
@@ -11,6 +13,12 @@ namespace product
         public UIManagerRALRALOR(IConfigurationManager iConfigMgr)
             : base(iConfigMgr)
         {
+            // The view's Help button opens the user guide.
+            m_Commands.Add("Help", new pelbenexCommand(new Func<object, object>((object param) =>
+            {
+                UserGuide.Show();
+                return true;
+            })));
         }
 
         /// <summary>
