@@ -31,6 +31,7 @@ namespace telviVia
         VideoAdapterInfo AdapterInfo, bool IsUsingGenericVideoDriver, ref Win32.DISPLAY_DEVICE DispDevice) 
     {
         Win32.DEVMODE dispSetting = new Win32.DEVMODE();
+        dispSetting.dmSize = Convert.ToInt16(System.Runtime.InteropServices.Marshal.SizeOf(dispSetting));
 
         // Reads the current mode for this device so that Init can record its desktop position and
         // pixel size.
@@ -231,6 +232,7 @@ namespace telviVia
       try
       {
           Win32.DEVMODE dispSetting = new Win32.DEVMODE();
+          dispSetting.dmSize = Convert.ToInt16(System.Runtime.InteropServices.Marshal.SizeOf(dispSetting));
 
           Win32.EnumDisplaySettings(m_sName, Win32.ENUM_CURRENT_SETTINGS, ref dispSetting);
 
@@ -465,6 +467,7 @@ namespace telviVia
         if (displayOrientation >= 0 && displayOrientation <= 3)
         {
           Win32.DEVMODE dispSetting = new Win32.DEVMODE();
+          dispSetting.dmSize = Convert.ToInt16(System.Runtime.InteropServices.Marshal.SizeOf(dispSetting));
 
           Win32.EnumDisplaySettings(m_sName, Win32.ENUM_CURRENT_SETTINGS, ref dispSetting);
           dispSetting.dmDisplayOrientation = (int) displayOrientation;
@@ -546,6 +549,9 @@ namespace telviVia
 
     [System.Runtime.InteropServices.DllImportAttribute("gdi32.dll", EntryPoint="CreateDC")]
     private static extern IntPtr CreateDC(string lpszDriver, string lpszDevice, string lpszOutput, IntPtr lpInitData);
+
+    [System.Runtime.InteropServices.DllImportAttribute("gdi32.dll", EntryPoint = "DeleteDC")]
+    private static extern bool DeleteDC(IntPtr hDC);
 
     [System.Runtime.InteropServices.DllImportAttribute("gdi32.dll", EntryPoint = "GetDeviceGammaRamp", SetLastError = true)]
     private static extern int GetDeviceGammaRamp(IntPtr hDC, ref GammaRamp lpRamp);
@@ -695,6 +701,7 @@ namespace telviVia
                 }
             }
           }
+          ret = true;
       }
       catch(Exception ex)
       {
@@ -733,13 +740,16 @@ namespace telviVia
     public static bool SetGammaRamp(string devname, ref GammaRamp lpRamp)
     {
         IntPtr hDC = CreateDC(null, devname, null, IntPtr.Zero);
-        return SetDeviceGammaRamp(hDC, ref lpRamp);
+        bool ret = SetDeviceGammaRamp(hDC, ref lpRamp);
+        DeleteDC(hDC);
+        return ret;
     }
 
     public static bool GetGammaRamp(string devname, ref GammaRamp lpRamp)
     {
         IntPtr hDC = CreateDC(null, devname, null, IntPtr.Zero);
         int ret = GetDeviceGammaRamp(hDC, ref lpRamp);
+        DeleteDC(hDC);
         if (ret == 0)
             return false;
         else

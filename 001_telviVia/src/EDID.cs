@@ -36,9 +36,9 @@ namespace telviVia
       try
       {
         if(typeof(EDID) == edid.GetType())
-          ret = edid.Equals(m_edidBuff);
+          ret = IsSameEdid(((EDID)edid).m_edidBuff);
         else
-          ret = m_edidBuff.Equals(edid);
+          ret = System.Collections.StructuralComparisons.StructuralEqualityComparer.Equals(m_edidBuff, edid);
       }
       catch(Exception ex)
       {

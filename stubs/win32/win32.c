@@ -74,7 +74,7 @@ typedef struct {
 typedef struct { GUID k[3]; DWORD v[2]; int has[2]; } Pow;
 
 static Adapter ad[MAXA];
-static int nad, dpi = 96, loaded, blockinput, emptyws;
+static int nad, dpi = 96, loaded, blockinput, emptyws, dcs;
 static uint32_t exec_state = 0x80000000u;
 static Pow pow_[MAXPOW];
 static int npow;
@@ -89,7 +89,7 @@ static void reset(void) {
     for (int i = 0; i < nad; i++)
         for (int d = 0; d < ad[i].nddc; d++) free(ad[i].ddc[d].caps);
     memset(ad, 0, sizeof ad);
-    nad = 0; dpi = 96; blockinput = 0; emptyws = 0; exec_state = 0x80000000u; npow = 0;
+    nad = 0; dpi = 96; blockinput = 0; emptyws = 0; dcs = 0; exec_state = 0x80000000u; npow = 0;
 }
 
 static char *trim(char *s) {
@@ -164,6 +164,7 @@ EXPORT int Win32StubState(const char *name) {
     if (!strcmp(name, "exec")) return (int)exec_state;
     if (!strcmp(name, "blockinput")) return blockinput;
     if (!strcmp(name, "emptyworkingset")) return emptyws;
+    if (!strcmp(name, "dcs")) return dcs;
     return -1;
 }
 
@@ -238,7 +239,7 @@ static int adapter_or_primary(const WCHAR *name) { return name ? find_adapter16(
 EXPORT BOOL EnumDisplaySettingsExW(const WCHAR *name, DWORD iModeNum, DEVMODEW *dm, DWORD flags) {
     (void)flags; ensure();
     int a = adapter_or_primary(name);
-    if (a < 0 || !dm) return 0;
+    if (a < 0 || !dm || dm->dmSize != sizeof *dm) return 0;
     Mode m;
     if (iModeNum == 0xFFFFFFFFu || iModeNum == 0xFFFFFFFEu) m = ad[a].cur;
     else if (iModeNum < (DWORD)ad[a].nmode) { m = ad[a].modes[iModeNum]; m.x = ad[a].cur.x; m.y = ad[a].cur.y; }
@@ -259,6 +260,7 @@ EXPORT LONG ChangeDisplaySettingsExW(const WCHAR *name, DEVMODEW *dm, void *hwnd
     int a = adapter_or_primary(name);
     if (a < 0) return -5;
     if (!dm) return 0;
+    if (dm->dmSize != sizeof *dm) return -2;
     Mode t = ad[a].cur;
     DWORD f = dm->dmFields;
     if (f & DM_W) t.w = dm->dmPelsWidth;
@@ -306,7 +308,8 @@ EXPORT int GetDeviceCaps(void *hdc, int index) {
     return 0;
 }
 
-static void *adapter_dc(int a) { return a < 0 ? NULL : (void *)(uintptr_t)(ADC_BASE + a); }
+/* Counts the device contexts created and not yet deleted (Win32StubState("dcs")). */
+static void *adapter_dc(int a) { if (a < 0) return NULL; dcs++; return (void *)(uintptr_t)(ADC_BASE + a); }
 EXPORT void *CreateDC(const char *driver, const char *device, const char *output, const void *init) {
     (void)driver; (void)output; (void)init; ensure();
     return device ? adapter_dc(find_adapter8(device)) : NULL;
@@ -322,6 +325,12 @@ EXPORT void *CreateDCW(const WCHAR *driver, const WCHAR *device, const WCHAR *ou
 static Adapter *dc_adapter(void *hdc) {
     uintptr_t v = (uintptr_t)hdc;
     return v >= ADC_BASE && v < ADC_BASE + (uintptr_t)nad ? &ad[v - ADC_BASE] : NULL;
+}
+EXPORT BOOL DeleteDC(void *hdc) {
+    ensure();
+    if (!dc_adapter(hdc)) return 0;
+    dcs--;
+    return 1;
 }
 EXPORT BOOL GetDeviceGammaRamp(void *hdc, void *ramp) {
     ensure();

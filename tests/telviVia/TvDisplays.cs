@@ -58,13 +58,13 @@ namespace Tests
 
         static List<DisplayDevInfo> Enum()
         {
-            Displays.EnumDisplayDevices(out var list);
+            Assert.True(Displays.EnumDisplayDevices(out var list));
             return list;
         }
 
         static string Current()
         {
-            var m = new Win32.DEVMODE();
+            var m = new Win32.DEVMODE { dmSize = 220 };
             Win32.EnumDisplaySettings(D1, Win32.ENUM_CURRENT_SETTINGS, ref m);
             return $"{m.dmPelsWidth}x{m.dmPelsHeight}@{m.dmDisplayFrequency} o{m.dmDisplayOrientation}";
         }

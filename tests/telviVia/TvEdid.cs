@@ -56,6 +56,14 @@ namespace Tests
         }
 
         [Fact]
+        public void SameEdidByContent()
+        {
+            var e = new EDID(Make(ser: "S-77"));
+            Assert.Equal("True True False False", $"{e.IsSameEdid(Make(ser: "S-77"))} {e.IsSameEdid(new EDID(Make(ser: "S-77")))} " +
+                $"{e.IsSameEdid(Make(ser: "S-78"))} {e.IsSameEdid(new EDID(Make()))}");
+        }
+
+        [Fact]
         public void ShortBufferIsNoEdid()
         {
             var b = Make(ser: "S-77", name: "Tv One");

@@ -17,6 +17,7 @@ namespace Tests
             var got = new Displays.GammaRamp { Red = Ramp(0), Green = Ramp(0), Blue = Ramp(0) };
             Assert.True(Displays.GetGammaRamp(@"\\.\DISPLAY2", ref got));
             Assert.Equal(set.Red.Concat(set.Green).Concat(set.Blue), got.Red.Concat(got.Green).Concat(got.Blue));
+            Assert.Equal(0, Stub.State("dcs")); // each device context deleted
         }
 
         static ushort[] Ramp(int k) => Enumerable.Range(0, 256).Select(i => (ushort)(i * k)).ToArray();
