@@ -72,12 +72,14 @@ namespace melbeRel
                     DTSrvc.wait(ServiceControllerStatus.Running, 30);
                     if (DTSrvc.status == ServiceControllerStatus.Running)
                     {
-                        DTSrvc.RunAppAsAdmin(_appPath, _appName, cmdline);
-
                         // The subscription happens only after a successful launch, so a service
-                        // that fails to start leaves no handler attached.
-                        _iConfig.SubscribeDTuneNotification(MsgHandler);
-                        _status = 1;
+                        // that fails to start, or a launch request that fails, leaves no handler
+                        // attached and status 0.
+                        if (DTSrvc.RunAppAsAdmin(_appPath, _appName, cmdline))
+                        {
+                            _iConfig.SubscribeDTuneNotification(MsgHandler);
+                            _status = 1;
+                        }
                     }                    
                 }
             }
@@ -159,9 +161,8 @@ namespace melbeRel
                             clientPipe.WaitForPipeDrain();
 
                             // The reply is read into the request buffer, so it must be no longer
-                            // than the encoded request; a single Read may also return fewer bytes
-                            // than that.
-                            clientPipe.Read(buff, 0, buff.Length);
+                            // than the encoded request; a shorter one decodes as a default struct.
+                            Array.Resize(ref buff, clientPipe.Read(buff, 0, buff.Length));
                             req.data = cmd.Decode(req.type, buff);
 
                             ret = true;

@@ -125,20 +125,22 @@ namespace melbeRel
         /// Sends the generic control code and then writes the request on the shared pipe. Both
         /// happen under _lockDTSrvc so another pipe request cannot slip in between them.
         /// </summary>
-        public static void RunAppAsAdmin(string appPath, string appName, string appCmdline)
+        public static bool RunAppAsAdmin(string appPath, string appName, string appCmdline)
         {
+            bool ret = false;
             try
             {
                 lock (_lockDTSrvc)
                 {
                     SendServiceRequest();
-                    ServiceRunAsAdmin(appPath, appName, appCmdline);
+                    ret = ServiceRunAsAdmin(appPath, appName, appCmdline);
                 }
             }
             catch (Exception e)
             {
                 pelbenexLog.Add(e);
             }
+            return ret;
         }
 
         /// <summary>
@@ -195,8 +197,8 @@ namespace melbeRel
                                 clientPipe.WaitForPipeDrain();
 
                                 // The reply overwrites the request buffer, so a reply longer than
-                                // the request is cut off.
-                                clientPipe.Read(buff, 0, buff.Length);
+                                // the request is cut off; a shorter one decodes as a default struct.
+                                Array.Resize(ref buff, clientPipe.Read(buff, 0, buff.Length));
                                 req.data = cmd.Decode(req.type, buff);
 
                                 ret = true;
@@ -232,8 +234,8 @@ namespace melbeRel
         }
 
         /// <summary>
-        /// Writes a DT_SRVC_REQ and does not wait for a reply. It always returns false, and callers
-        /// ignore the result.
+        /// Writes a DT_SRVC_REQ and does not wait for a reply. It returns true once the request is
+        /// written.
         /// </summary>
         private static bool ServiceRunAsAdmin(string appPath, string appName, string appCmdline)
         {
@@ -270,6 +272,7 @@ namespace melbeRel
 
                     clientPipe.Write(buff, 0, len);
                     clientPipe.WaitForPipeDrain();
+                    return true;
                 }
             }
 
@@ -347,14 +350,14 @@ namespace melbeRel
 
             /// <summary>
             /// The first achar_len bytes are cleared before copying, so shorter text is
-            /// zero-terminated. Text of exactly achar_len bytes gets no terminator. Non-ASCII
-            /// characters become '?'.
+            /// zero-terminated. Text of exactly achar_len bytes gets no terminator. The text is
+            /// encoded in the system's ANSI code page.
             /// </summary>
             public static void MarshalAsAnsi(ref Byte[] dest, int achar_len, string str)
             {
                 Byte[] zeroBuff = new Byte[achar_len];
                 Buffer.BlockCopy(zeroBuff, 0, dest, 0, zeroBuff.Length);
-                System.Text.Encoding.ASCII.GetBytes(str).CopyTo(dest, 0);
+                System.Text.Encoding.Default.GetBytes(str).CopyTo(dest, 0);
             }
 
             public static byte[] CopyStructure(object structure)

@@ -88,6 +88,9 @@ namespace melbeRel
             bool ret = false;
             try
             {
+                // A buffer shorter than the struct leaves data as it was.
+                if (buff.Length < Marshal.SizeOf(data.GetType()))
+                    return ret;
 
                 IntPtr buffer = Marshal.AllocHGlobal(buff.Length);
                 Marshal.Copy(buff, 0, buffer, buff.Length);

@@ -176,14 +176,13 @@ namespace melbeRel
                     RUN_APP_INFO_EX_REQ info = new RUN_APP_INFO_EX_REQ();
                     // The buffer is sized to the marshalled RUN_APP_INFO_EX, and the strings are
                     // placed at fixed offsets: path at 0, name at 300, cmd at 400. Each string is
-                    // ASCII-encoded, so every character becomes one byte, and anything outside
-                    // ASCII turns into '?'. A string longer than its slot overruns the next field
-                    // or throws. For example, a 301-character path overwrites the first byte of
-                    // name.
+                    // encoded in the system's ANSI code page. A string longer than its slot
+                    // overruns the next field or throws. For example, a 301-character path
+                    // overwrites the first byte of name.
                     byte[] buffer = new byte[Marshal.SizeOf(info.appInfoEx)];
-                    System.Text.Encoding.ASCII.GetBytes(path, 0, path.Length, buffer, 0);
-                    System.Text.Encoding.ASCII.GetBytes(name, 0, name.Length, buffer, 300);
-                    System.Text.Encoding.ASCII.GetBytes(cmd, 0, cmd.Length, buffer, 400);
+                    System.Text.Encoding.Default.GetBytes(path, 0, path.Length, buffer, 0);
+                    System.Text.Encoding.Default.GetBytes(name, 0, name.Length, buffer, 300);
+                    System.Text.Encoding.Default.GetBytes(cmd, 0, cmd.Length, buffer, 400);
                     object obj = info.appInfoEx;
                     // The return value is ignored. If the copy fails, obj keeps the
                     // default-initialised structure and the request is still sent.

@@ -111,6 +111,9 @@ namespace melbeRel
 
         [DllImport("USER32.DLL")]
         private static extern bool ReleaseDC(IntPtr hWnd, IntPtr hDC);
+
+        [DllImport("GDI32.DLL")]
+        private static extern bool DeleteObject(IntPtr hObject);
         #endregion
 
         #region helper functions
@@ -358,12 +361,12 @@ namespace melbeRel
         {
             bool result = false;
 
-            // GetHbitmap creates a GDI bitmap that is never deleted here, so each call holds one
-            // GDI handle.
+            // GetHbitmap creates a GDI bitmap, deleted once its bytes are written.
             IntPtr hBitmap = bitmap.GetHbitmap();
             if (hBitmap != IntPtr.Zero)
             {
                 result = ConvertBitmapToRawBytes(writer, hBitmap);
+                DeleteObject(hBitmap);
             }
 
             if (!result)

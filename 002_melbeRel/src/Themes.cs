@@ -56,8 +56,7 @@ namespace melbeRel
             {
                 StringBuilder sb = new StringBuilder();
                 // The siteoforigin pack URI resolves against the application's launch folder,
-                // which matches the "./Themes" folder scanned in LoadThemes only while the working
-                // directory is that launch folder.
+                // where LoadThemes scans the "Themes" folder.
                 sb.Append("pack://siteoforigin:,,,/Themes/");
                 sb.Append(FileName);
                 Uri uriXaml = new Uri(sb.ToString(), UriKind.Absolute);
@@ -90,7 +89,7 @@ namespace melbeRel
 
             try
             {
-                DirectoryInfo dir = new DirectoryInfo("./Themes");
+                DirectoryInfo dir = new DirectoryInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Themes"));
                 if (!dir.Exists)
                 {
                     pelbenexLog.Warning("No 'Themes' folder found - skipping loading themes");

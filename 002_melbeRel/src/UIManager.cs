@@ -369,7 +369,7 @@ namespace melbeRel
 
                 // A default of 0 maps to opaque; the unbox to double fails if the stored value is
                 // any other boxed type.
-                double transparency = (double)ConfigManager.GetDataValue(PluginNames.KIOSK_PLUGIN.ToString(), "Transparency", 0);
+                double transparency = (double)ConfigManager.GetDataValue(PluginNames.KIOSK_PLUGIN.ToString(), "Transparency", 0.0);
                 SetTransparency(host, transparency);
 
                 // These handlers are attached each time the window is rebuilt; closing the window

@@ -35,7 +35,7 @@ namespace melbeRel
                 // the base URL (the lone '?' is kept).
                 if (!String.IsNullOrEmpty(val))
                 {
-                    sb.AppendFormat("{0}={1}&", updateParam, HttpUtility.UrlPathEncode(val));
+                    sb.AppendFormat("{0}={1}&", updateParam, Uri.EscapeDataString(val));
                 }
             }
             // Removes the '&' left after the last pair, e.g. "?BUILD=5&OS=7&" becomes

@@ -74,7 +74,7 @@ typedef struct {
 typedef struct { GUID k[3]; DWORD v[2]; int has[2]; } Pow;
 
 static Adapter ad[MAXA];
-static int nad, dpi = 96, loaded, blockinput, emptyws, dcs;
+static int nad, dpi = 96, loaded, blockinput, emptyws, dcs, deletedbitmaps;
 static uint32_t exec_state = 0x80000000u;
 static Pow pow_[MAXPOW];
 static int npow;
@@ -89,7 +89,7 @@ static void reset(void) {
     for (int i = 0; i < nad; i++)
         for (int d = 0; d < ad[i].nddc; d++) free(ad[i].ddc[d].caps);
     memset(ad, 0, sizeof ad);
-    nad = 0; dpi = 96; blockinput = 0; emptyws = 0; dcs = 0; exec_state = 0x80000000u; npow = 0;
+    nad = 0; dpi = 96; blockinput = 0; emptyws = 0; dcs = 0; deletedbitmaps = 0; exec_state = 0x80000000u; npow = 0;
 }
 
 static char *trim(char *s) {
@@ -165,6 +165,7 @@ EXPORT int Win32StubState(const char *name) {
     if (!strcmp(name, "blockinput")) return blockinput;
     if (!strcmp(name, "emptyworkingset")) return emptyws;
     if (!strcmp(name, "dcs")) return dcs;
+    if (!strcmp(name, "deletedbitmaps")) return deletedbitmaps;
     return -1;
 }
 
@@ -348,7 +349,7 @@ EXPORT BOOL SetDeviceGammaRamp(void *hdc, void *ramp) {
 }
 
 /* GDI bitmaps under Mono are libgdiplus GpBitmap* images. */
-static int (*gp_w)(void *, UINT *), (*gp_h)(void *, UINT *), (*gp_px)(void *, int, int, uint32_t *);
+static int (*gp_w)(void *, UINT *), (*gp_h)(void *, UINT *), (*gp_px)(void *, int, int, uint32_t *), (*gp_free)(void *);
 static int image_size(void *img, UINT *w, UINT *h) {
     if (!gp_px) {
         void *lib = dlopen("libgdiplus.so.0", RTLD_NOW);
@@ -356,7 +357,8 @@ static int image_size(void *img, UINT *w, UINT *h) {
         gp_w = (int (*)(void *, UINT *))dlsym(lib, "GdipGetImageWidth");
         gp_h = (int (*)(void *, UINT *))dlsym(lib, "GdipGetImageHeight");
         gp_px = (int (*)(void *, int, int, uint32_t *))dlsym(lib, "GdipBitmapGetPixel");
-        if (!gp_w || !gp_h || !gp_px) { gp_px = NULL; return 0; }
+        gp_free = (int (*)(void *))dlsym(lib, "GdipDisposeImage");
+        if (!gp_w || !gp_h || !gp_px || !gp_free) { gp_px = NULL; return 0; }
     }
     return img && gp_w(img, w) == 0 && gp_h(img, h) == 0;
 }
@@ -370,6 +372,13 @@ EXPORT int GetObject(void *h, int cb, void *buf) {
     int n = cb < (int)sizeof b ? cb : (int)sizeof b;
     memcpy(buf, &b, n);
     return n;
+}
+EXPORT BOOL DeleteObject(void *h) {
+    UINT w, hh;
+    ensure();
+    if (!image_size(h, &w, &hh) || gp_free(h) != 0) return 0;
+    deletedbitmaps++;
+    return 1;
 }
 EXPORT int GetObjectA(void *h, int cb, void *buf) { return GetObject(h, cb, buf); }
 EXPORT int GetObjectW(void *h, int cb, void *buf) { return GetObject(h, cb, buf); }

@@ -28,6 +28,14 @@ namespace Tests
             Assert.False(SupportedCultures.IsCultureSupported("euskara"));
         }
 
+        // A reply shorter than the struct decodes as the default struct.
+        [Fact]
+        public void ShortReplyDecodesAsDefault()
+        {
+            var data = (MARSHAL_DWORD)new DTPipePacket().Decode(DTuneSrvcType.WMI_Brightness_Get, new byte[] { 16, 0, 0, 0, 7, 0, 0, 0 });
+            Assert.Equal("0 0", $"{data.cbSize} {data.SrvcType}");
+        }
+
         [Fact]
         public void UpdateUrl()
         {
@@ -38,7 +46,8 @@ namespace Tests
             v.IncludeParam("VER", "");
             v.IncludeParam("BUILD", "5");
             v.IncludeParam("MFG", "b");
-            Assert.Equal("http://upd.test/check?BUILD=5&MFG=a,b&OS=10", v.ToUpdateUrl());
+            v.IncludeParam("NDevDesc", "R&D=1+2 ü");
+            Assert.Equal("http://upd.test/check?BUILD=5&MFG=a%2Cb&NDevDesc=R%26D%3D1%2B2%20%C3%BC&OS=10", v.ToUpdateUrl());
         }
     }
 }

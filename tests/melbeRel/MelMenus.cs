@@ -63,6 +63,7 @@ namespace Tests
         {
             var icon = new Bitmap(16, 16);
             icon.SetPixel(3, 2, Color.FromArgb(255, 10, 20, 30));
+            Stub.Load();
             int length;
             var r = Write(w =>
             {
@@ -90,6 +91,8 @@ namespace Tests
             Item(r, 32770, "No", 1, 0, uint.MaxValue, uint.MaxValue);
             Assert.Equal(0u, r.ReadUInt32());
             Assert.Equal(length, r.BaseStream.Position);
+            Assert.Equal(1, Stub.State("deletedbitmaps")); // the icon's GDI bitmap
+
         }
 
         // titleLen counts characters, so the title must take one byte a character plus the zero.
