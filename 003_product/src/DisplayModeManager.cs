@@ -32,6 +32,7 @@ namespace product
         PredefinedDisplayModesCollection _PredefinedModes;
         pelbenexSingleWorkThread _ModeChangeThread;
         pelbenexSingleWorkThread _SaveSettingsThread;
+        SessionSwitchEventHandler _SessionSwitchHandler;
 
         // for init progress
         private int _PivotProgress;
@@ -75,6 +76,12 @@ namespace product
                 {
                     _SaveSettingsThread.Dispose();
                 }
+
+                if (_ModeChangeThread != null)
+                {
+                    _ModeChangeThread.Dispose();
+                }
+                SystemEvents.SessionSwitch -= _SessionSwitchHandler;
             }
 
             base.Dispose();
@@ -428,6 +435,8 @@ namespace product
                 }
             };
 
+            SystemEvents.SessionSwitch -= _SessionSwitchHandler;
+            _SessionSwitchHandler = user_handler;
             SystemEvents.SessionSwitch += user_handler;
         }
 
@@ -754,10 +763,7 @@ namespace product
                                     int min = 0, max = 100, cur = 0;
                                     if (pddc.GetDdcRange(ControlDisplayID, Vcp220, ref min, ref max, ref cur))
                                     {
-                                        // The raw VCP DCh value is cast straight to DisplayMode
-                                        // here, unlike OnDDCPluginReady which converts from VESA
-                                        // codes.
-                                        UpdateModeDisablePropChangeEvent((DisplayMode)cur);
+                                        UpdateModeDisablePropChangeEvent(cur.FromVesaCode());
                                         status |= SyncUpdate.MODE;
                                     }
                                 }
@@ -858,13 +864,12 @@ namespace product
                                     DisplayModeItem presetValues = _PredefinedModes.GetPredefinedParameters(changeMode);
                                     _brightness.Value = presetValues.Brightness;
                                     _contrast.Value = presetValues.Contrast;
-                                    // NATIVE in a preset stands for the stored reset white point;
-                                    // this needs _resetValues to have been loaded before a mode
-                                    // switch.
+                                    // NATIVE in a preset stands for the reset white point, the
+                                    // fallback one while none was loaded.
                                     if (presetValues.WhitePoint == ColorTemp.NATIVE)
                                     {
                                         // 6500 is native value
-                                        _colortemp.Value = _resetValues.WhitePoint;
+                                        _colortemp.Value = GetResetValues().WhitePoint;
                                     }
                                     else
                                     {
@@ -1057,7 +1062,7 @@ namespace product
                     int min = 0, max = 100, cur = 0;
                     if (ddcPlugin.GetDdcRange(ControlDisplayID, Vcp220, ref min, ref max, ref cur))
                     {
-                        UpdateModeDisablePropChangeEvent((DisplayMode)cur);
+                        UpdateModeDisablePropChangeEvent(cur.FromVesaCode());
                         return true;
                     }
                 }

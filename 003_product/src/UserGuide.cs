@@ -126,7 +126,7 @@ namespace product
         {
             try
             {
-                System.Windows.Forms.Help.ShowHelp(null, HelpFile, System.Windows.Forms.HelpNavigator.TopicId, null);
+                System.Windows.Forms.Help.ShowHelp(null, HelpFile, System.Windows.Forms.HelpNavigator.TableOfContents);
             }
             catch (Exception exc)
             {

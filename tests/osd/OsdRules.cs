@@ -63,6 +63,7 @@ namespace Tests
             Assert.Equal(ScalarCommand.Select, 0xE00018u.ToCommand());
             foreach (ScalarCommand c in new[] { ScalarCommand.Select, ScalarCommand.Exit, ScalarCommand.Plus, ScalarCommand.Minus })
                 Assert.Equal(c, c.ToScanCode().ToCommand());
+            Assert.Equal(0xE0007Au, ScalarCommand.Select.ToScanCode());
 
             Assert.Equal(ScalarMode.Game, 0xE00018u.FromAutoSwitch());
             Assert.Equal(ScalarMode.PC, 0xE00019u.FromAutoSwitch());

@@ -177,7 +177,7 @@ namespace product.scalar
             {
             default:
             case ScalarCommand.Select:
-                return 0x00E0007F;
+                return 0x00E0007A;
             
             case ScalarCommand.Exit:
                 return 0x00E0007B;
