@@ -42,8 +42,7 @@ namespace telviVia
 
         // The EDID lookup uses m_DevRegKey, so Init has to run first; InitEdid accepts a null
         // result and then reports defaults.
-        object edidData = GetEdid();
-        InitEdid(edidData);
+        InitEdid(GetEdid());
 
         _adapterInfo = AdapterInfo;
         _isUsingGenericVideoDriver = IsUsingGenericVideoDriver;
@@ -172,9 +171,7 @@ namespace telviVia
         string regKey   = GetDisplayDeviceEdidKey(m_DevRegKey);
         if (regKey != null)
         {
-            string DevEDIDKey = regKey;
-            string ValueName = "EDID";
-            Edid = Reg.GetValue(DevEDIDKey, ValueName, Edid);
+            Edid = Reg.GetValue(regKey, "EDID", Edid);
         }
       }
       catch (Exception ex)
@@ -389,8 +386,7 @@ namespace telviVia
     {
         get
         {
-            uint dispId = ((m_nDevIndex & 0x0000FFFF) | ((m_nMonIndex << 16) & 0xFFFF0000));
-            return dispId;
+            return ((m_nDevIndex & 0x0000FFFF) | ((m_nMonIndex << 16) & 0xFFFF0000));
         }
     }
 
@@ -724,7 +720,7 @@ namespace telviVia
 
         // Returns the ratio of the default DPI to the current DPI, so at 144 DPI against the
         // default 96 the result is 0.667.
-        DPI = (double)Win32.USER_DEFAULT_SCREEN_DPI / (double)dotsPerInch;
+        DPI = (double)Win32.USER_DEFAULT_SCREEN_DPI / dotsPerInch;
       }
       catch(Exception ex)
       {

@@ -88,16 +88,16 @@ namespace telviVia
         try
       {
         byte[] edidBuff = edid as byte[];
-        if (edidBuff != null && edidBuff.Length >= Convert.ToInt16(128))
+        if (edidBuff != null && edidBuff.Length >= 128)
         {
           byte[] val = { edidBuff[9], edidBuff[8] };
           ushort V = BitConverter.ToUInt16(val, 0);
           StringBuilder builder = new StringBuilder();
-          char c = (char) Convert.ChangeType(((V >> 10) & 0x1F) + 0x40, typeof (char));
+          char c = (char)(((V >> 10) & 0x1F) + 0x40);
           builder.Append(c);
-          c = (char) Convert.ChangeType(((V >> 5) & 0x1F) + 0x40, typeof (char));
+          c = (char)(((V >> 5) & 0x1F) + 0x40);
           builder.Append(c);
-          c = (char) Convert.ChangeType(((V) & 0x1F) + 0x40, typeof (char));
+          c = (char)((V & 0x1F) + 0x40);
           builder.Append(c);
 
           _manufacturer = builder.ToString();
@@ -124,7 +124,7 @@ namespace telviVia
         try
       {
         byte[] edidBuff = edid as byte[];
-        if (edidBuff != null && edidBuff.Length >= Convert.ToInt16(128))
+        if (edidBuff != null && edidBuff.Length >= 128)
         {
           bool regNumFound = false;
           uint detail = Details;
@@ -141,7 +141,7 @@ namespace telviVia
                 if(edidBuff[index+j]==0x0a)
                   break;
 
-                char c = (char) Convert.ChangeType(edidBuff[index+j], typeof (char));
+                char c = (char)edidBuff[index+j];
                 builder.Append(c);
               }
 
@@ -196,14 +196,11 @@ namespace telviVia
       try
       {
         byte[] edidBuff = edid as byte[];
-        if (edidBuff != null && edidBuff.Length >= Convert.ToInt16(128))
+        if (edidBuff != null && edidBuff.Length >= 128)
         {
           StringBuilder builder = new StringBuilder();
-          string manufacturer = GetManufacturer(edid);
-          builder.Append(manufacturer);
-
-          byte[] val = new byte[2] { edidBuff[10], edidBuff[11] };
-          builder.AppendFormat("{0:X02}{1:X02}", val[1], val[0]);
+          builder.Append(GetManufacturer(edid));
+          builder.AppendFormat("{0:X02}{1:X02}", edidBuff[11], edidBuff[10]);
 
           pnpId = builder.ToString();
         }
@@ -227,7 +224,7 @@ namespace telviVia
       try
       {
         byte[] edidBuff = edid as byte[];
-        if (edidBuff != null && edidBuff.Length >= Convert.ToInt16(128))
+        if (edidBuff != null && edidBuff.Length >= 128)
         {
           uint detail = Details;
           for (uint i=0; i<4; i++)
@@ -242,7 +239,7 @@ namespace telviVia
                 if(edidBuff[index+j]==0x0a)
                   break;
 
-                char c = (char) Convert.ChangeType(edidBuff[index+j], typeof (char));
+                char c = (char)edidBuff[index+j];
                 builder.Append(c);
               }
 
@@ -270,7 +267,7 @@ namespace telviVia
       {
         byte[] edidBuff = edid as byte[];
         // Bit 1 of byte 24 marks the first detailed timing as the preferred mode.
-        if (edidBuff != null && edidBuff.Length >= Convert.ToInt16(128) && (edidBuff[24] & 0x2) != 0)
+        if (edidBuff != null && edidBuff.Length >= 128 && (edidBuff[24] & 0x2) != 0)
         {
           uint d = Details;
           // Active pixels use 12 bits: a low byte plus the high nibble of a shared byte. Blanking

@@ -30,10 +30,9 @@ namespace telviVia
     /// </summary>
     public unsafe static SharedMemory WriteSharedMemoryData(IntPtr hWnd, string text)
     {
-        SharedMemory sm = null;
         IntPtr ptr = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(text);
         uint dataSize = Win32.GlobalSize(ptr);
-        sm = new SharedMemory((int)dataSize, SharedFile);
+        SharedMemory sm = new SharedMemory((int)dataSize, SharedFile);
         Win32.CopyMemory(sm.Address, (byte*)ptr, (int)dataSize);
         System.Runtime.InteropServices.Marshal.FreeHGlobal(ptr);
         return sm;

@@ -12,9 +12,7 @@ namespace telviVia
         public static string GetVideoDriverDate(string regKey)
         {
             string CompKey = Reg.ConvertSymbolicLink(regKey);
-            String DrvDate = Reg.GetValue(CompKey, "DriverDate", string.Empty) as string;
-
-            return DrvDate;
+            return Reg.GetValue(CompKey, "DriverDate", string.Empty) as string;
         }
 
         private readonly string _drvDesc;
