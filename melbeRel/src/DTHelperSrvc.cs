@@ -101,9 +101,7 @@ namespace melbeRel
             lock (_lockDTHelper)
             {
                 // The handler is removed even if the exit request below cannot be sent.
-                _iConfig.UnSubscribeDTuneNotification(
-
-                MsgHandler);
+                _iConfig.UnSubscribeDTuneNotification(MsgHandler);
 
                 DTSrvc.start();
                 DTSrvc.wait(ServiceControllerStatus.Running, 30);

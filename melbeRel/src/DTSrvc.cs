@@ -149,7 +149,6 @@ namespace melbeRel
         /// </summary>
         public static bool call(DTuneSrvcReq req)
         {
-            ServiceController srvc;
             bool ret = false;
 
             try
@@ -160,7 +159,7 @@ namespace melbeRel
                     {
                         try
                         {
-                            srvc = GetDTSrvc();
+                            ServiceController srvc = GetDTSrvc();
                             srvc.ExecuteCommand(SRV_CTRL_WMI_TURNOFF_BRT_BIOS);
                             ret = true;
                         }
@@ -180,7 +179,7 @@ namespace melbeRel
                     byte[] buff = cmd.Encode(req.type, req.data);
                     if (buff != null)
                     {
-                            using (NamedPipeClientStream clientPipe = new NamedPipeClientStream(".", REQ_GENERIC_SRVC_PIPE, PipeDirection.InOut))
+                        using (NamedPipeClientStream clientPipe = new NamedPipeClientStream(".", REQ_GENERIC_SRVC_PIPE, PipeDirection.InOut))
                         {
                             try
                             {
@@ -223,8 +222,7 @@ namespace melbeRel
         {
             try
             {
-                ServiceController srvc;
-                srvc = GetDTSrvc();
+                ServiceController srvc = GetDTSrvc();
                 srvc.ExecuteCommand(SRV_CTRL_REQUEST_GENERIC);
             }
             catch (Exception e)

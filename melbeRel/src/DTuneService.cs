@@ -67,7 +67,7 @@ namespace melbeRel
                 // The handle is widened to ulong so that the structure has the same layout in
                 // 32-bit and 64-bit processes.
                 info.hDTuneWnd = (ulong)_hMainWindow;
-                info.uiDTuneMsg = (uint)Convert.ChangeType(DTUNE_MSG.DTWM_UAC_NOTIFICATION, typeof(uint));
+                info.uiDTuneMsg = (uint)DTUNE_MSG.DTWM_UAC_NOTIFICATION;
 
                 request.data = info;
                 // The service writes its reply back into request.data, so the result must be read
@@ -102,7 +102,7 @@ namespace melbeRel
 
                 // This service type code is carried inside the payload as well as in request.type,
                 // and it is sent as is.
-                dval.SrvcType = 108;
+                dval.SrvcType = DTPipePacket.DTHELPER_TOUCHSCREEN_ONOFF;
                 request.data = dval;
                 if (DTHelperSrvc.call(request))
                 {
@@ -345,9 +345,9 @@ namespace melbeRel
                 DTuneSrvcReq request = new DTuneSrvcReq();
                 request.type = DTuneSrvcType.Pivot_HPOrientation_start;
                 orient.hDTuneWnd = (ulong)_hMainWindow;
-                // This hard-coded message id is what the service posts back to _hMainWindow for
-                // rotation events.
-                orient.uiDTuneMsg = 4030u;
+                // This message id is what the service posts back to _hMainWindow for rotation
+                // events.
+                orient.uiDTuneMsg = (uint)DTUNE_MSG.DTWM_PIVOT_NOTIFICATION;
                 // orient is a ref parameter: the handle and message fields are written into the
                 // caller's structure as well.
                 request.data = orient;

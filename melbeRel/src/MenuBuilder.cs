@@ -170,7 +170,7 @@ namespace melbeRel
                 // Setting the file comps
                 fileComps.bfSize = totalsize;
                 // 0x4D42 is "BM" when read little-endian.
-                fileComps.bfType = (ushort)0x4D42;      // Signature Needs to BE this (pretty much like data inside the file...)
+                fileComps.bfType = 0x4D42;      // Signature Needs to BE this (pretty much like data inside the file...)
                 fileComps.bfReserved1 = 0;
                 fileComps.bfReserved2 = 0;
 
@@ -214,12 +214,11 @@ namespace melbeRel
         //------------------------------------------------------
         internal static void GetBitmapObject(IntPtr hBitmap, ref BITMAPOBJ bmpObj)
         {
-            // The name is misleading; this is the size of BITMAPOBJ (24 or 32 bytes, depending on
-            // pointer size).
-            int sizeRGB = Marshal.SizeOf(typeof(BITMAPOBJ));
+            // 24 or 32 bytes, depending on pointer size.
+            int sizeBmpObj = Marshal.SizeOf(typeof(BITMAPOBJ));
 
             //allocate a buffer from the maxin memory to avoid garbage collection
-            IntPtr IStorage = Marshal.AllocHGlobal(sizeRGB);
+            IntPtr IStorage = Marshal.AllocHGlobal(sizeBmpObj);
             Marshal.StructureToPtr(bmpObj, IStorage, false);
 
             //call the win32

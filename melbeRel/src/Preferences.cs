@@ -12,7 +12,7 @@ namespace melbeRel
 {
     /// <summary>
     /// Kiosk plug-in that exposes the AlwaysOnTop, Transparency, Language and EnableMenuContext
-    /// data items. Changes to these items are forwarded to the OPP plug-in's commands.
+    /// data items. Changes to these items are forwarded to the UI manager's commands.
     /// </summary>
     public class Preferences : PlugInBase
     {
@@ -40,18 +40,18 @@ namespace melbeRel
             //AlwaysOnTop
             IDataService AlwaysOnTop = new pelbenexBoolBase(false);
             AlwaysOnTop.Action = base.ConfigManager.GetCommand(PluginNames.UIManager.ToString(), "AlwaysOnTop");
-            // The local handler is attached only when the OPP plug-in provides no AlwaysOnTop
+            // The local handler is attached only when the UI manager provides no AlwaysOnTop
             // command. Otherwise, changes go through the Action that was obtained.
             if (AlwaysOnTop.Action == null)
             {
-                ((pelbenexBoolBase)AlwaysOnTop).PropertyChanged += new PropertyChangedEventHandler(SetAllwaysOnTop);
+                AlwaysOnTop.PropertyChanged += new PropertyChangedEventHandler(SetAllwaysOnTop);
             }
 
             m_Datas.Add("AlwaysOnTop", AlwaysOnTop);
 
             //Transparency
             IDataService Transparency = new pelbenexDoubleBase(GetSettingsTransparency());
-            ((pelbenexDoubleBase)Transparency).PropertyChanged += new PropertyChangedEventHandler(SetTransparency);
+            Transparency.PropertyChanged += new PropertyChangedEventHandler(SetTransparency);
             m_Datas.Add("Transparency", Transparency);
 
             //Lanugage input
@@ -104,8 +104,8 @@ namespace melbeRel
                 pelbenexDoubleBase tran = sender as pelbenexDoubleBase;
                 if (tran != null)
                 {
-                    // The setting is saved before OPP is notified, so the stored value stays
-                    // current even if that call fails.
+                    // The setting is saved before the UI manager is notified, so the stored value
+                    // stays current even if that call fails.
                     base.ConfigManager.SetAppSettings("Transparency", tran.Value);
                 }
                 InvokeCommand(PluginNames.UIManager.ToString(), "SetTransparency", ref sender);

@@ -297,7 +297,7 @@ namespace melbeRel
         /// </summary>
         protected INavigation CreateHostWindow()
         {
-            return new HostWindow() as INavigation;
+            return new HostWindow();
         }
 
         #region UI Interface
@@ -345,14 +345,11 @@ namespace melbeRel
                 if (content == null)
                     content = pelbenexShell.LoacateView("UI.Index") as Page;
 
-                Page atmp = content;
-                object objTmp = atmp;
-
-                m_MainUIPresenter.Build(objTmp);
+                m_MainUIPresenter.Build(content);
 
                 INavigation host = GetMainUI();
 
-                SetWindowSize(host, ref atmp);
+                SetWindowSize(host, ref content);
 
                 host.window.Title = ConfigManager.GetLocalString("ProductName");
                 try
@@ -380,7 +377,7 @@ namespace melbeRel
 
                 // Redirect and pattern tags on the page are handled here, after size, title and
                 // handlers are set.
-                LoadMainUI(atmp);
+                LoadMainUI(content);
             }
             catch (Exception e)
             {
@@ -917,8 +914,8 @@ namespace melbeRel
             
             // Edges count as inside, so a point on a shared border between two displays matches
             // both.
-            if (x >= r.left && x <= r.left+(long)(ulong)r.width &&
-                y >= r.top && y <= r.top+(long)(ulong)r.height)
+            if (x >= r.left && x <= r.left+r.width &&
+                y >= r.top && y <= r.top+r.height)
             {
                 bRet = true;
             }
@@ -956,9 +953,9 @@ namespace melbeRel
                         // The centre of the control display picks the primary pattern; for a
                         // display at (1920,0) of 1920x1080, the point is (2880,540).
                         int x = ctrldispinfo.Position.x+
-                            (int)Convert.ChangeType(ctrldispinfo.Resolution.width, typeof(int))/2;
+                            (int)ctrldispinfo.Resolution.width/2;
                         int y = ctrldispinfo.Position.y+
-                            (int)Convert.ChangeType(ctrldispinfo.Resolution.height, typeof(int))/2;
+                            (int)ctrldispinfo.Resolution.height/2;
                         // When displays overlap the centre, the last match in m_patterns is
                         // returned.
                         if (IsOnPattern(x, y, host))
@@ -1029,8 +1026,8 @@ namespace melbeRel
 
                     // Edges count as inside, and the display manager is asked for a new control
                     // display only when the point leaves the current one.
-                    if (pt.X < info.Position.x || pt.X > info.Position.x + (long)Convert.ChangeType(info.Resolution.width, typeof(long)) ||
-                        pt.Y < info.Position.y || pt.Y > info.Position.y + (long)Convert.ChangeType(info.Resolution.height, typeof(long)))
+                    if (pt.X < info.Position.x || pt.X > info.Position.x + info.Resolution.width ||
+                        pt.Y < info.Position.y || pt.Y > info.Position.y + info.Resolution.height)
                     {
                         IDisplayInfo rinfo = display.GetDisplayInfoByPos(pt);
 

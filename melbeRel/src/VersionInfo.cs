@@ -51,8 +51,7 @@ namespace melbeRel
         {
             get
             {
-                string[] _Keys = _VerParams.AllKeys;
-                foreach (string _key in _Keys)
+                foreach (string _key in _VerParams.AllKeys)
                 {
                     yield return new KeyValuePair<string, string>(_key, _VerParams[_key]);
                 }

@@ -19,7 +19,7 @@ namespace telviVia.VM
 
     /// <summary>
     /// The window messages the service, its helper and DTune post to that window; the values are
-    /// this program's choice, beside the 4030 DTuneService asks pivot events to come with.
+    /// this program's choice, beside 4030, the id the service posts pivot events with.
     /// </summary>
     public enum DTUNE_MSG : uint
     {
