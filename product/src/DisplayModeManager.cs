@@ -93,7 +93,7 @@ namespace product
             {
                 var splugin = ConfigManager.GetPlugin(PluginNames.StudioPlugin.ToString()) as DTuneInterface.Plugin.IDisplayManager;
                 if (splugin != null)
-                    return (uint)(splugin.GetControlDisplayInfo().DispID);
+                    return splugin.GetControlDisplayInfo().DispID;
 
                 return 0;
             }
@@ -110,7 +110,7 @@ namespace product
             if (splugin != null)
             {
                 var displayinfo = splugin.GetControlDisplayInfo();
-               // zephyr RT - to create DMM section properly
+                // zephyr RT - to create DMM section properly
                 if (RALRALOR_SYSINFO.IsZephyrSystem( displayinfo))
                 {
                     _PredefinedModes = new PredefinedDisplayModesCollection("zephir");
@@ -191,7 +191,7 @@ namespace product
                             // The load-time report fires only when DDC has reached 80 and the
                             // pivot plugin has added its 20, e.g. 80 + 20 = 100; a missed exact
                             // 100 means no report.
-                            if ((int)(_iInitProgress.Value as object) == 100)
+                            if ((int)_iInitProgress.Value == 100)
                             {
                                 IPelbenexAppPerfMeter progress = System.Windows.Application.Current as IPelbenexAppPerfMeter;
                                 if (null != progress)
@@ -213,7 +213,7 @@ namespace product
             }
 
             _iInitProgress.Value = _DdcProgress+ _PivotProgress;
-            ((Dictionary<string, object>)m_Datas).Add("InitProgress", _iInitProgress);
+            m_Datas.Add("InitProgress", _iInitProgress);
 
             // The mode comes from app settings and is written to the machine registry before the
             // data object exists; globalSync is false so no cross-account sync happens at
@@ -228,19 +228,19 @@ namespace product
             // ready and that capability is supported.
             _mode.Values = new DisplayMode[]{ DisplayMode.NORMAL, 
                         DisplayMode.GAME, DisplayMode.MOVIE, DisplayMode.BESTIMAGE };
-            ((Dictionary<string, object>)m_Datas).Add("mode", _mode);
+            m_Datas.Add("mode", _mode);
 
             _colortemp = new pelbenexDataWrapper();
-            ((Dictionary<string, object>)m_Datas).Add("colortemp", _colortemp);
+            m_Datas.Add("colortemp", _colortemp);
 
             _brightness = new pelbenexPercentage();
-            ((Dictionary<string, object>)m_Datas).Add("brightness", _brightness);
+            m_Datas.Add("brightness", _brightness);
 
             _contrast = new pelbenexPercentage();
-            ((Dictionary<string, object>)m_Datas).Add("contrast", _contrast);
+            m_Datas.Add("contrast", _contrast);
 
             _volume = new pelbenexPercentage();
-            ((Dictionary<string, object>)m_Datas).Add("volume", _volume);
+            m_Datas.Add("volume", _volume);
 
             ConfigManager.Register(PluginName, typeof(IDataCollection), this);
         }
@@ -319,7 +319,7 @@ namespace product
                 {
                     // Step is 100 divided by the number of levels, e.g. 11 levels give about 9.09;
                     // a failure here falls back to 10.
-                    interval = 100d / ((IPelbenexData)source).Count;
+                    interval = 100d / source.Count;
                 }
                 catch
                 {
@@ -417,9 +417,9 @@ namespace product
                         DTuneInterface.Displays.Size normal_init_size = new DTuneInterface.Displays.Size(1024, 768);
                         // A separate Size object is passed to each call because Call takes it by
                         // ref and the callee may replace it.
-                        object _initSizeobj = (object)new DTuneInterface.Displays.Size(normal_init_size);
+                        object _initSizeobj = new DTuneInterface.Displays.Size(normal_init_size);
                         m_iConfigMgr.Call(PluginNames.StudioPlugin.ToString(), "DisplayChanged", ref _initSizeobj);
-                        _initSizeobj = (object)new DTuneInterface.Displays.Size(normal_init_size);
+                        _initSizeobj = new DTuneInterface.Displays.Size(normal_init_size);
                         m_iConfigMgr.Call(PluginNames.PivotPlugin.ToString(), "DisplayChanged", ref _initSizeobj);
                     }
                 }
@@ -475,7 +475,7 @@ namespace product
         /// </summary>
         void OnDDCPluginReady()
         {
-           SelectControlDisplay();
+            SelectControlDisplay();
             CreateDisplayData();
 
             // Activate context menu

@@ -2,6 +2,7 @@ using DTuneInterface;
 using DTuneInterface.Plugin;
 using DTuneInterface.VM;
 using melbeRel;
+using product.scalar;
 using System;
 using System.Linq;
 
@@ -187,9 +188,9 @@ namespace product
                         int cur = 0;
                         int verNum = 0;
 
-                        // Code 201 is the same VCP value checked as "VCP201" above; min, max and
-                        // cur are overwritten on success.
-                        if (iDDC.GetDdcRange(ControlDisplayID, 201, ref min, ref max, ref cur))
+                        // The firmware level is the VCP value checked as "VCP201" above; min, max
+                        // and cur are overwritten on success.
+                        if (iDDC.GetDdcRange(ControlDisplayID, ScalarConsts.kVCPxC9_DispFirmwareLvl, ref min, ref max, ref cur))
                         {
                             //0x0101 is v 1:01
                             //0xtthh byte tt is FW version major, hh is minor

@@ -176,7 +176,8 @@ namespace product
             {
                 //Don't popup OSD UI if the app is not in foreground. ICC 2043.
                 OperatingSystem os = Environment.OSVersion;
-                if (os.IsWindowsEight())                {
+                if (os.IsWindowsEight())
+                {
                     //For Windows 8 and above because you cannot start an app in Windows 8, not without a lot of shenanigans.
                     //Just run OSD always silently for Win8
                     return true;

@@ -50,7 +50,7 @@ namespace product.scalar
 
             if (_ddcBrightness != null)
             {
-                ((IPelbenexData)_ddcBrightness).Value = value;
+                _ddcBrightness.Value = value;
             }
         }
 
@@ -204,7 +204,7 @@ namespace product.scalar
             {
                 
                 WorkItemResult dummy;
-                result = _ddcplugin.CallDdc("SendCommand", _DispID, (object)new object[]{ Command, Value }, out dummy);
+                result = _ddcplugin.CallDdc("SendCommand", _DispID, new object[]{ Command, Value }, out dummy);
 
             }
             catch
@@ -317,11 +317,11 @@ namespace product.scalar
             {
                 masterVol = Convert.ToInt32(_DataSrvcVolume.Value);
             }
-            catch (System.Exception markere)
+            catch (System.Exception e)
             {
                 masterVol = 50;
                 pelbenexLog.Add("Scalar: Failed to convert Volume Value={0}. Defaulted to 50. Exception={1}", 
-                        _DataSrvcVolume.Value, markere.Message);
+                        _DataSrvcVolume.Value, e.Message);
             }
 
             return masterVol;
@@ -391,9 +391,9 @@ namespace product.scalar
             pelbenexBoolBase mute = _Config.GetData(PluginNames.Audio.ToString(), "Mute") as pelbenexBoolBase;
             if (mute != null)
             {
-                if ((bool)((DataServiceBase<bool, bool>)mute).Value == true)
+                if ((bool)mute.Value == true)
                 {
-                    ((DataServiceBase<bool, bool>)mute).Value = false;
+                    mute.Value = false;
                 }
             }
         }

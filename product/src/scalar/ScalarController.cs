@@ -102,8 +102,7 @@ namespace product.scalar
             {
                 try
                 {
-                    IScalarNavigator newNav = _navigator.Navigate(cmd, scancode, lparam);
-                    _navigator = newNav;
+                    _navigator = _navigator.Navigate(cmd, scancode, lparam);
 
                     pelbenexLog.Info("[OSD] New navigator={0}", _navigator.GetType());
                     
